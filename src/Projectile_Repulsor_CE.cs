@@ -40,7 +40,7 @@ namespace MonolynCEPatch
                 // 3 cells away gives 0 and is only stunned.
                 float moveBlocks = Mathf.Max(0f, radius - dist - 3.5f);
                 if (moveBlocks > 0f)
-                    KnockBackUtility.KnockBack(p, center, moveBlocks - radius, 0);
+                    KnockBackUtility.KnockBack(p, center, moveBlocks, 0);
 
                 if (p.stances?.stunner != null)
                     p.stances.stunner.StunFor(60, null, true, true, false);

@@ -150,12 +150,12 @@ namespace MonolynCEPatch
                 return base.ShotAngle(source, targetPos);
             }
 
-            // tan(θ) = (v² - sqrt(v⁴ - g(g·dx² + 2·h·v²))) / (g·dx)
+            // tan(θ) = (v² - sqrt(v⁴ - g(g·dx² - 2·h·v²))) / (g·dx)
             float v2 = v * v;
             float v4 = v2 * v2;
 
-            // Example with h = 0, v = 10, g = 1 and dx = 50: 10000 − 1·(2500 + 0) = 7500.
-            float discriminant = v4 - g * (g * dx * dx + 2f * h * v2);
+            // Example with h = 0, v = 10, g = 1 and dx = 50: 10000 − 1·(2500 − 0) = 7500.
+            float discriminant = v4 - g * (g * dx * dx - 2f * h * v2);
 
             // A negative value means the target can't be reached at this speed: with h = 0, v = 10
             // and g = 1, any dx above 100 gives a negative value. NaN fails the < 0 test, so it is
