@@ -29,9 +29,7 @@ namespace MonolynCEPatch.Tests
         public void TurretVerbsWidenTheHighlightByTheirForcedMissRadius()
         {
             Map map = Game.Start();
-            var graviton = Game.Make<Building_MNGravCannonCE>("MN_GravCannonTurret");
-            graviton.Attractor = true;
-            Verb_LaunchProjectileCE gravVerb = GunVerb(Game.Spawn(graviton, 5, 5, map));
+            Verb_LaunchProjectileCE gravVerb = GunVerb(Game.GravCannon(map, true));
             Verb_LaunchProjectileCE mortarVerb = GunVerb(Game.Spawn<Building_TurretGunCE>("MN_DownpourTurret", 9, 9, map));
             var plain = new Verb_ShootCE { verbProps = gravVerb.verbProps, EquipmentSource = gravVerb.EquipmentSource };
             var otherWeapon = new Verb_ShootCE_LB { verbProps = gravVerb.verbProps, EquipmentSource = Game.Make<ThingWithComps>("MN_LightRifle") };
@@ -46,9 +44,7 @@ namespace MonolynCEPatch.Tests
         public void TurretAimsWithinTheForcedMissRadiusOfTheLeaningTarget()
         {
             Map map = Game.Start();
-            var turret = Game.Make<Building_MNGravCannonCE>("MN_GravCannonTurret");
-            turret.Attractor = true;
-            Verb_LaunchProjectileCE verb = GunVerb(Game.Spawn(turret, 5, 5, map));
+            Verb_LaunchProjectileCE verb = GunVerb(Game.GravCannon(map, true));
             var target = Game.Spawn<Pawn>("Human", 25, 5, map);
             target.Drawer.leaner.LeanOffset = new Vector3(2f, 0f, 0f);
 

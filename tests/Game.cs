@@ -38,6 +38,13 @@ namespace MonolynCEPatch.Tests
             return thing;
         }
 
+        public static Building_MNGravCannonCE GravCannon(Map map, bool attractor, Faction faction = null)
+        {
+            var turret = Make<Building_MNGravCannonCE>("MN_GravCannonTurret");
+            turret.Attractor = attractor;
+            return Spawn(turret, 5, 5, map, faction);
+        }
+
         public static T Spawn<T>(string defName, int x, int z, Map map, Faction faction = null) where T : Thing
         {
             return Spawn(Make<T>(defName), x, z, map, faction);

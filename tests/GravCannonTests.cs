@@ -13,13 +13,6 @@ namespace MonolynCEPatch.Tests
 {
     public class GravCannonTests
     {
-        private static Building_MNGravCannonCE Turret(Map map, bool attractor, Faction faction = null)
-        {
-            var turret = Game.Make<Building_MNGravCannonCE>("MN_GravCannonTurret");
-            turret.Attractor = attractor;
-            return Game.Spawn(turret, 5, 5, map, faction);
-        }
-
         private static Command_Action Toggle(Building_TurretGunCE turret)
         {
             return turret.GetGizmos().OfType<Command_Action>().SingleOrDefault(c => c.action != null);
@@ -30,7 +23,7 @@ namespace MonolynCEPatch.Tests
         [InlineData(true, "MN_GravitonCannon")]
         public void SpawningBuildsTheGunOfItsModeWithVerbsBoundToTheTurret(bool attractor, string gunDef)
         {
-            var turret = Turret(Game.Start(), attractor);
+            var turret = Game.GravCannon(Game.Start(), attractor);
 
             Assert.Equal(gunDef, turret.Gun.def.defName);
             Verb verb = turret.Gun.TryGetComp<CompEquippable>().AllVerbs.Single();
@@ -42,7 +35,7 @@ namespace MonolynCEPatch.Tests
         [Fact]
         public void ToggleSwapsGunAndModeWithLabelAndIconOfTheMode()
         {
-            var turret = Turret(Game.Start(), false);
+            var turret = Game.GravCannon(Game.Start(), false);
 
             Command_Action toggle = Toggle(turret);
             Assert.Equal("척력 모드", toggle.defaultLabel);
@@ -64,7 +57,7 @@ namespace MonolynCEPatch.Tests
         {
             Map map = Game.Start();
             string path = Path.GetTempFileName();
-            Scribe.SaveState(path, Turret(map, true));
+            Scribe.SaveState(path, Game.GravCannon(map, true));
             Assert.Contains("<weaponMode>True</weaponMode>", File.ReadAllText(path));
 
             var loaded = Game.Make<Building_MNGravCannonCE>("MN_GravCannonTurret");
@@ -78,7 +71,7 @@ namespace MonolynCEPatch.Tests
         [Fact]
         public void StatsShowTheDamageOfBothShells()
         {
-            var rows = Turret(Game.Start(), false).SpecialDisplayStats().ToList();
+            var rows = Game.GravCannon(Game.Start(), false).SpecialDisplayStats().ToList();
 
             Assert.Equal(new[] { "30", "25" }, rows.Select(r => r.ValueString));
             Assert.Equal(new[] { 5500, 5499 }, rows.Select(r => r.DisplayPriorityWithinCategory));
@@ -92,7 +85,7 @@ namespace MonolynCEPatch.Tests
             var target = Game.Spawn<Pawn>("Human", 20, 5, map);
             var player = Game.Spawn<Building_MonolynTurretCE>("MN_DownpourTurret", 10, 10, map);
             var other = Game.Spawn<Building_MonolynTurretCE>("MN_DownpourTurret", 12, 10, map, new Faction());
-            var otherGrav = Turret(map, false, new Faction());
+            var otherGrav = Game.GravCannon(map, false, new Faction());
 
             player.OrderAttack(target);
             other.OrderAttack(target);
@@ -106,7 +99,7 @@ namespace MonolynCEPatch.Tests
         [Fact]
         public void MissingGunDefIsLoggedAndTheGunStays()
         {
-            var turret = Turret(Game.Start(), false);
+            var turret = Game.GravCannon(Game.Start(), false);
             Thing gun = turret.Gun;
             ThingDef gunDef = DefDatabase<ThingDef>.GetNamedSilentFail("MN_GravitonCannon");
             gunDef.defName = "MN_GravitonCannon_Gone";

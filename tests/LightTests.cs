@@ -95,7 +95,7 @@ namespace MonolynCEPatch.Tests
         {
             map = Game.Start();
             target = Game.Spawn<Pawn>("Human", 15, 5, map);
-            var turret = Game.Spawn<Building_MNGravCannonCE>("MN_GravCannonTurret", 5, 5, map);
+            var turret = Game.GravCannon(map, false);
             var storage = turret.GetComp<CompLightStorage>();
             storage.currentLight = stored;
             Verb verb = turret.Gun.TryGetComp<CompEquippable>().AllVerbs.Single();
