@@ -1,7 +1,7 @@
 /*
  * A turret building that switches its mounted weapon between two gun definitions, chosen by the
- * Attractor flag. SpawnSetup and the player-only toggle gizmo both go through MakeGunA or
- * MakeGunR. These create a new gun thing and use reflection to write it, with its ammo comp, into
+ * Attractor flag. The player-only toggle gizmo, and SpawnSetup when the installed gun is not the
+ * flag's, go through MakeGunA or MakeGunR. These create a new gun thing and use reflection to write it, with its ammo comp, into
  * the base turret's non-public fields, then call the base's non-public InitGun. UpdateGunVerbs
  * then binds each verb of the new gun back to this building. The flag is saved under the key
  * weaponMode, and the stats panel adds one damage row for each projectile definition that exists.
@@ -35,7 +35,7 @@ namespace MonolynCEPatch
 
         /// <summary>
         /// True selects the MN_GravitonCannon gun and false selects MN_RepulsorCannon. ExposeData
-        /// restores it and SpawnSetup reads it to decide which gun to build.
+        /// restores it and SpawnSetup reads it to decide whether the installed gun must be rebuilt.
         /// </summary>
         public bool Attractor = false;
 
@@ -44,8 +44,11 @@ namespace MonolynCEPatch
             base.SpawnSetup(map, respawningAfterLoad);
 
             // This runs after base.SpawnSetup, so the gun chosen by the flag is the one left
-            // installed.
-            if (Attractor)
+            // installed. A gun that already matches the flag, as after loading or reinstalling,
+            // is kept with its magazine and only its verbs are bound again.
+            if (Gun?.def.defName == (Attractor ? "MN_GravitonCannon" : "MN_RepulsorCannon"))
+                UpdateGunVerbs();
+            else if (Attractor)
                 MakeGunA();
             else
                 MakeGunR();

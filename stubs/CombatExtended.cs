@@ -30,11 +30,17 @@ namespace CombatExtended
 
         protected virtual bool CanSetForcedTarget => true;
 
+        // The gun is made once with the turret, so spawning it again keeps the same gun.
+        public override void PostMake()
+        {
+            base.PostMake();
+            gunInt = ThingMaker.MakeThing(def.building.turretGunDef);
+            compAmmo = gunInt.TryGetComp<CompAmmoUser>();
+        }
+
         public override void SpawnSetup(Map map, bool respawningAfterLoad)
         {
             base.SpawnSetup(map, respawningAfterLoad);
-            gunInt = ThingMaker.MakeThing(def.building.turretGunDef);
-            compAmmo = gunInt.TryGetComp<CompAmmoUser>();
             InitGun();
         }
 

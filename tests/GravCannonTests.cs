@@ -33,6 +33,19 @@ namespace MonolynCEPatch.Tests
         }
 
         [Fact]
+        public void SpawningAgainKeepsTheGunOfTheSameMode()
+        {
+            Map map = Game.Start();
+            var turret = Game.GravCannon(map, true);
+            Thing gun = turret.Gun;
+
+            GenSpawn.Spawn(turret, new IntVec3(8, 0, 8), map, true);
+
+            Assert.Same(gun, turret.Gun);
+            Assert.Same(turret, gun.TryGetComp<CompEquippable>().AllVerbs.Single().caster);
+        }
+
+        [Fact]
         public void ToggleSwapsGunAndModeWithLabelAndIconOfTheMode()
         {
             var turret = Game.GravCannon(Game.Start(), false);
