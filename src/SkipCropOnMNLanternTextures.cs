@@ -32,7 +32,7 @@ namespace MonolynCEPatch
             // null, which sends the call on to the original method.
             try { graphicPath = graphic?.path; } catch { }
 
-            if (_logCount < 0)
+            if (_logCount < MaxLogs)
             {
                 _logCount++;
                 Verse.Log.Message($"[MonolynCEPatch.DEBUG #{_logCount}] "
