@@ -206,7 +206,7 @@ namespace MonolynCEPatch
                 yield return new StatDrawEntry(
                     StatCategoryDefOf.Weapon_Ranged,
                     "인력 모드 피해량",
-                    gravBullet.projectile.GetDamageAmount((Thing)null).ToString(),
+                    gravBullet.projectile.GetDamageAmount(null).ToString(),
                     "인력 (검은 촉매를 통한 끌어당김) 모드의 발사 피해량.",
                     5500);
             }
@@ -215,7 +215,7 @@ namespace MonolynCEPatch
                 yield return new StatDrawEntry(
                     StatCategoryDefOf.Weapon_Ranged,
                     "척력 모드 피해량",
-                    repulBullet.projectile.GetDamageAmount((Thing)null).ToString(),
+                    repulBullet.projectile.GetDamageAmount(null).ToString(),
                     "척력 (검은 촉매를 통한 밀어냄) 모드의 발사 피해량.",
                     5499);
             }

@@ -37,8 +37,7 @@ namespace MonolynCEPatch
 
         public override bool TryCastShot()
         {
-            bool fired = base.TryCastShot();
-            return fired;
+            return base.TryCastShot();
         }
     }
 }
