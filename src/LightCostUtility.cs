@@ -439,10 +439,10 @@ namespace MonolynCEPatch
 
             // The half-width of the square is radius × 0.3 rounded, and at least 1: radius 10
             // gives 3, which makes 49 candidate cells.
-            int minDist = Mathf.Max(1, Mathf.RoundToInt(radius * 0.3f));
-            for (int dx = -minDist; dx <= minDist; dx++)
+            int halfWidth = Mathf.Max(1, Mathf.RoundToInt(radius * 0.3f));
+            for (int dx = -halfWidth; dx <= halfWidth; dx++)
             {
-                for (int dz = -minDist; dz <= minDist; dz++)
+                for (int dz = -halfWidth; dz <= halfWidth; dz++)
                 {
                     IntVec3 candidate = pawn.Position + new IntVec3(dx, 0, dz);
                     if (!candidate.InBounds(pawn.Map) || !candidate.Standable(pawn.Map))

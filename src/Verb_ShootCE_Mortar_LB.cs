@@ -167,10 +167,10 @@ namespace MonolynCEPatch
             }
 
             // This is the square root of the discriminant, about 86.6 in the example.
-            float cos2 = Mathf.Sqrt(discriminant);
+            float sqrtDiscriminant = Mathf.Sqrt(discriminant);
 
             // Lower-angle solution
-            float angle = Mathf.Atan((v2 - cos2) / (g * dx));
+            float angle = Mathf.Atan((v2 - sqrtDiscriminant) / (g * dx));
 
             return angle;
         }
