@@ -109,7 +109,7 @@ namespace MonolynCEPatch
             foreach (CodeInstruction ci in instructions)
             {
                 bool isVanillaCall = false;
-                int vanillaParams = -1;
+                int callParamCount = -1;
                 // Matching is by method name and declaring type name, so a call to any DoExplosion
                 // overload of GenExplosion is caught, whatever its parameter count.
                 if (ci.opcode == OpCodes.Call || ci.opcode == OpCodes.Callvirt)
@@ -121,7 +121,7 @@ namespace MonolynCEPatch
                         && target.DeclaringType.FullName == "Verse.GenExplosion")
                     {
                         isVanillaCall = true;
-                        vanillaParams = target.GetParameters().Length;
+                        callParamCount = target.GetParameters().Length;
                     }
                 }
 
@@ -131,12 +131,12 @@ namespace MonolynCEPatch
                     // example, a 10-parameter call measured against a 14-parameter widest overload
                     // is missing 4. Defaults for vanilla parameters 10 to 13 are pushed first,
                     // then the CE extras.
-                    int missing = vanillaParamCount - vanillaParams;
+                    int missing = vanillaParamCount - callParamCount;
                     if (missing > 0)
                     {
                         ParameterInfo[] vanillaParamsInfo = _vanillaDoExplosion.GetParameters();
-                        List<CodeInstruction> existingPushes = BuildExtraPushes(vanillaParamsInfo, vanillaParams);
-                        foreach (CodeInstruction ep in existingPushes)
+                        List<CodeInstruction> missingPushes = BuildExtraPushes(vanillaParamsInfo, callParamCount);
+                        foreach (CodeInstruction ep in missingPushes)
                             yield return ep;
                     }
                     foreach (CodeInstruction ep in extraPushes)
@@ -157,12 +157,12 @@ namespace MonolynCEPatch
         /// declared default when the parameter is optional and the default boxes as the matching
         /// type; otherwise it loads zero or false. Every type not listed below gets ldnull.
         /// </summary>
-        private static List<CodeInstruction> BuildExtraPushes(ParameterInfo[] ceParams, int startIndex)
+        private static List<CodeInstruction> BuildExtraPushes(ParameterInfo[] parameters, int startIndex)
         {
             List<CodeInstruction> pushes = new List<CodeInstruction>();
-            for (int i = startIndex; i < ceParams.Length; i++)
+            for (int i = startIndex; i < parameters.Length; i++)
             {
-                ParameterInfo p = ceParams[i];
+                ParameterInfo p = parameters[i];
                 Type pType = p.ParameterType;
                 // A non-optional parameter gives null here, so it falls through to the zero value
                 // chosen below.
