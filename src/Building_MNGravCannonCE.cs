@@ -1,11 +1,11 @@
 /*
  * A turret building that switches its mounted weapon between two gun definitions, chosen by the
  * Attractor flag. The player-only toggle gizmo, and SpawnSetup when the installed gun is not the
- * flag's, go through MakeGunA or
- * MakeGunR. These create a new gun thing and use reflection to write it, with its ammo comp, into
- * the base turret's non-public fields, then call the base's non-public InitGun. UpdateGunVerbs
- * then binds each verb of the new gun back to this building. The flag is saved under the key
- * weaponMode, and the stats panel adds one damage row for each projectile definition that exists.
+ * flag's, go through MakeGunA or MakeGunR. These create a new gun thing and use reflection to
+ * write it, with its ammo comp, into the base turret's non-public fields, then call the base's
+ * non-public InitGun. UpdateGunVerbs then binds each verb of the new gun back to this building.
+ * The flag is saved under the key weaponMode, and the stats panel adds one damage row for each
+ * projectile definition that exists.
  */
 using System;
 using System.Collections.Generic;
